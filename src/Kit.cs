@@ -100,6 +100,11 @@ namespace Aim
             return t;
         }
 
+        public static TextBlock Glyph(string code, double size)
+        {
+            return Glyph(code, size, null);
+        }
+
         public static TextBlock Glyph(string code, double size, string brush)
         {
             TextBlock t = new TextBlock

@@ -330,7 +330,7 @@ namespace Aim
             hint.Margin = right;
         }
 
-        public void Hint(string text, double seconds)
+        public void Hint(string text, double seconds = 2.5)
         {
             hint.Text = text;
             Motion.Fade(headerRow, headerRow.Opacity, 0, 120);
