@@ -48,7 +48,8 @@ namespace Aim
             Card.Show();
             Lock.Sync(false);
 
-            if (Store.Data.CheckUpdates) Updater.Check();
+            // At start, once the window thread runs, so that a newer version is announced on it.
+            app.Startup += (s, e) => { if (Store.Data.CheckUpdates) Updater.Check(); };
             Every(TimeSpan.FromDays(1), () => { if (Store.Data.CheckUpdates) Updater.Check(); });
             Every(TimeSpan.FromSeconds(30), Remind);
             app.Run(Card);
@@ -166,7 +167,7 @@ namespace Aim
         {
             if (!Store.Data.GameMode && !Store.Data.GameModeSeen)
             {
-                if (MessageBox.Show(T.Get("gmBody") + "\n\n" + T.Get("gmHow"), T.Get("gmTitle"),
+                if (MessageBox.Show(Editor ?? (Window)Card, T.Get("gmBody") + "\n\n" + T.Get("gmHow"), T.Get("gmTitle"),
                     MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK) return;
                 Store.Data.GameModeSeen = true;
             }

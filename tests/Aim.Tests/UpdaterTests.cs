@@ -9,8 +9,10 @@ namespace Aim.Tests
 {
     public class UpdaterTests
     {
-        // Starts stubs/updates.py over a folder holding these installers; returns its address.
-        static Process Serve(string installer, out string address)
+        // Runs the check against stubs/updates.py serving a folder that holds this installer;
+        // with down, the server has stopped before the check. The check runs off the test's
+        // thread, as from a thread without a window.
+        static string CheckAgainst(string installer, bool down = false)
         {
             string folder = Path.Combine(Path.GetTempPath(), "aim-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -18,42 +20,41 @@ namespace Aim.Tests
             Process server = Process.Start(new ProcessStartInfo("python3",
                 "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates.py") + "\" \"" + folder + "\" 0")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            address = server.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("AIM_UPDATES", address);
-            return server;
-        }
-
-        // Off the test's thread, as from a thread without a window.
-        static string Check()
-        {
-            Data.Load("{}");
-            Updater.Latest = null;
-            Task.Run(() => Updater.Check()).Wait();
-            return Updater.Latest;
+            try
+            {
+                Environment.SetEnvironmentVariable("AIM_UPDATES", server.StandardOutput.ReadLine());
+                if (down)
+                {
+                    server.Kill();
+                    server.WaitForExit();
+                }
+                Data.Load("{}");
+                Updater.Latest = null;
+                Task.Run(() => Updater.Check()).Wait();
+                return Updater.Latest;
+            }
+            finally
+            {
+                if (!server.HasExited) server.Kill();
+            }
         }
 
         [Fact]
         public void NewerVersionIsReady()
         {
-            string address;
-            using (Process server = Serve("Aim-1.1.exe", out address))
-            {
-                Assert.Equal("1.1", Check());
-                server.Kill();
-            }
+            Assert.Equal("1.1", CheckAgainst("Aim-1.1.exe"));
         }
 
         [Fact]
-        public void SameVersionOrNoServerIsNothing()
+        public void SameVersionIsNothing()
         {
-            string address;
-            using (Process server = Serve("Aim-1.0.exe", out address))
-            {
-                Assert.Null(Check());
-                server.Kill();
-                server.WaitForExit();
-            }
-            Assert.Null(Check());
+            Assert.Null(CheckAgainst("Aim-1.0.0.0.exe"));
+        }
+
+        [Fact]
+        public void ServerDownIsNothing()
+        {
+            Assert.Null(CheckAgainst("Aim-1.1.exe", true));
         }
 
         [Fact]
