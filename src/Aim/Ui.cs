@@ -49,8 +49,9 @@ namespace Aim
             Lock.Sync(false);
 
             // At start, once the window thread runs, so that a newer version is announced on it.
-            app.Startup += (s, e) => { if (Store.Data.CheckUpdates) Updater.Check(); };
-            Every(TimeSpan.FromDays(1), () => { if (Store.Data.CheckUpdates) Updater.Check(); });
+            Action check = () => { if (Store.Data.CheckUpdates) Updater.Check(); };
+            app.Startup += (s, e) => check();
+            Every(TimeSpan.FromDays(1), check);
             Every(TimeSpan.FromSeconds(30), Remind);
             app.Run(Card);
         }

@@ -60,7 +60,7 @@ namespace Aim
             if (Latest == null || Busy) return;
             Busy = true;
             if (Ui.Editor != null) Ui.Editor.Rebuild();
-            string file = Path.Combine(Path.GetTempPath(), "Aim-" + Latest + ".exe");
+            string installer = "Aim-" + Latest + ".exe", file = Path.Combine(Path.GetTempPath(), installer);
             WebClient web = new WebClient();
             web.DownloadFileCompleted += (s, e) =>
             {
@@ -80,7 +80,7 @@ namespace Aim
                     if (Ui.Editor != null) Ui.Editor.Rebuild();
                 }
             };
-            web.DownloadFileAsync(new Uri(Server + "Aim-" + Latest + ".exe"), file);
+            web.DownloadFileAsync(new Uri(Server + installer), file);
         }
     }
 }
