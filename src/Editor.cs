@@ -189,7 +189,7 @@ namespace Aim
             if (dialog.ShowDialog(this) != true) return;
             try
             {
-                var incoming = new System.Web.Script.Serialization.JavaScriptSerializer()
+                var incoming = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }
                     .Deserialize<AppData>(File.ReadAllText(dialog.FileName));
                 if (incoming == null || incoming.Goals == null) throw new InvalidDataException();
                 if (incoming.Archive == null) incoming.Archive = new List<Goal>();

@@ -132,13 +132,19 @@ namespace Aim
 
         public static void Load()
         {
-            var ser = new JavaScriptSerializer();
+            var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             try
             {
                 if (File.Exists(DataFile))
                     Data = ser.Deserialize<AppData>(File.ReadAllText(DataFile));
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // Keep the unreadable file beside the one the next save writes.
+                Log(ex);
+                try { File.Copy(DataFile, DataFile + ".broken", true); }
+                catch (Exception copyError) { Log(copyError); }
+            }
 
             if (Data == null) Data = new AppData();
             if (Data.Goals == null) Data.Goals = new List<Goal>();
@@ -158,7 +164,7 @@ namespace Aim
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(DataFile));
                 string tmp = DataFile + ".tmp";
-                File.WriteAllText(tmp, new JavaScriptSerializer().Serialize(Data));
+                File.WriteAllText(tmp, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(Data));
                 if (File.Exists(DataFile)) File.Replace(tmp, DataFile, null);
                 else File.Move(tmp, DataFile);
             }

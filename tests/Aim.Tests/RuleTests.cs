@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using Xunit;
 using static Aim.Tests.Data;
 
@@ -104,6 +106,22 @@ namespace Aim.Tests
             AppData data = Load("{'Goals':[{'Type':");
             Assert.Empty(data.Goals);
             Assert.Equal("en", data.Language);
+            // The next save does not take the unreadable goals with it, and the error is logged.
+            Store.Save();
+            Assert.Equal("{\"Goals\":[{\"Type\":", File.ReadAllText(Store.DataPath + ".broken"));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Store.DataPath), "error.log")));
+        }
+
+        [Fact]
+        public void DataFileOverTwoMegabytesLoadsAndSaves()
+        {
+            string days = string.Join(",", Enumerable.Repeat("{'D':'2020-01-01','V':1}", 100000));
+            Assert.Equal(100001, Load("{'Goals':[{'History':[" + days + "]}]}").Goals[0].History.Count);
+            Store.Data.Size = "large";
+            Store.Save();
+            Store.Data = null;
+            Store.Load();
+            Assert.Equal("large", Store.Data.Size);
         }
 
         [Fact]
