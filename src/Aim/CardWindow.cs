@@ -15,8 +15,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using DpiMatrix = System.Windows.Media.Matrix;
-using MessageBox = System.Windows.MessageBox;
 
 namespace Aim
 {
@@ -318,8 +316,8 @@ namespace Aim
 
         void SetClickThrough(bool on)
         {
-            int style = Native.GetWindowLong(Native.Handle(this), Native.GwlExStyle);
-            Native.SetWindowLong(Native.Handle(this), Native.GwlExStyle, on ? style | Native.WsExTransparent : style & ~Native.WsExTransparent);
+            int style = Native.GetWindowLong(Native.Handle(this), Native.GWL_EXSTYLE);
+            Native.SetWindowLong(Native.Handle(this), Native.GWL_EXSTYLE, on ? style | Native.WS_EX_TRANSPARENT : style & ~Native.WS_EX_TRANSPARENT);
         }
 
         public void ApplyGameMode()
@@ -364,7 +362,7 @@ namespace Aim
             var source = PresentationSource.FromVisual(this);
             if (source == null || source.CompositionTarget == null) return SystemParameters.WorkArea;
             var area = System.Windows.Forms.Screen.FromHandle(Native.Handle(this)).WorkingArea;
-            DpiMatrix m = source.CompositionTarget.TransformFromDevice;
+            Matrix m = source.CompositionTarget.TransformFromDevice;
             return new Rect(m.Transform(new Point(area.Left, area.Top)), m.Transform(new Point(area.Right, area.Bottom)));
         }
 
@@ -692,11 +690,11 @@ namespace Aim
                 shown[inner] = now2;
             }
 
-            bool world = Logic.Celebrates(g) && now >= 1 && (!rings.HasInner || Logic.Second(g) >= 1);
-            string sealKey = g.Id + ":done";
-            bool reward = world && shown.ContainsKey(sealKey) && shown[sealKey] < 1;
-            shown[sealKey] = world ? 1 : 0;
-            if (!world) return;
+            bool done = Logic.Celebrates(g) && now >= 1 && (!rings.HasInner || Logic.Second(g) >= 1);
+            string doneKey = g.Id + ":done";
+            bool reward = done && shown.ContainsKey(doneKey) && shown[doneKey] < 1;
+            shown[doneKey] = done ? 1 : 0;
+            if (!done) return;
             var tick = Kit.Tick(2.2);
             tick.SetResourceReference(Shape.StrokeProperty, "Accent2");
             var box = new Viewbox { Width = 17, Height = 15, Child = tick };

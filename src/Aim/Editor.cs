@@ -136,7 +136,7 @@ namespace Aim
                 StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
                 StrokeLineJoin = PenLineJoin.Round,
             });
-            var updatePlus = new StackPanel
+            var updateFace = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -150,15 +150,15 @@ namespace Aim
                     },
                 },
             };
-            updateRow.Content = updatePlus;
+            updateRow.Content = updateFace;
             updateRow.IsEnabled = !Updater.Busy;
             updateRow.Visibility = Updater.Latest != null ? Visibility.Visible : Visibility.Collapsed;
             AutomationProperties.SetName(updateRow, T.Get("update"));
 
-            var cogIcon = new StackPanel { Orientation = Orientation.Horizontal };
-            cogIcon.Children.Add(Kit.Glyph("\uE713", 13));
-            cogIcon.Children.Add(new TextBlock { Text = T.Get("settings"), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
-            settingsRow.Content = cogIcon;
+            var settingsFace = new StackPanel { Orientation = Orientation.Horizontal };
+            settingsFace.Children.Add(Kit.Glyph("\uE713", 13));
+            settingsFace.Children.Add(new TextBlock { Text = T.Get("settings"), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+            settingsRow.Content = settingsFace;
             AutomationProperties.SetName(settingsRow, T.Get("settings"));
             if (settings) { settingsRow.SetResourceReference(Control.BackgroundProperty, "Accent"); settingsRow.Foreground = Brushes.White; }
             else { settingsRow.Background = Brushes.Transparent; settingsRow.SetResourceReference(Control.ForegroundProperty, "Primary"); }
@@ -935,12 +935,12 @@ namespace Aim
             panel.Children.Add(name);
 
             var body = new StackPanel { Margin = new Thickness(24, 0, 22, 4) };
-            var loc = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
-            loc.Children.Add(Kit.Glyph(Kit.TypeIcon(g.Type), 13, "Secondary"));
-            var locLabel = Kit.Txt(T.Get(g.Type) + " · " + T.Get("archived"), 13, "Secondary");
-            locLabel.Margin = new Thickness(8, 0, 0, 0);
-            loc.Children.Add(locLabel);
-            body.Children.Add(loc);
+            var kind = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
+            kind.Children.Add(Kit.Glyph(Kit.TypeIcon(g.Type), 13, "Secondary"));
+            var kindLabel = Kit.Txt(T.Get(g.Type) + " · " + T.Get("archived"), 13, "Secondary");
+            kindLabel.Margin = new Thickness(8, 0, 0, 0);
+            kind.Children.Add(kindLabel);
+            body.Children.Add(kind);
             if (Logic.Metric(g).HasValue)
                 body.Children.Add(Labeled(T.Get("progress"), Progress(g)));
             var note = Kit.Txt(T.Get("archivedNote"), 12, "Tertiary");
@@ -1138,14 +1138,14 @@ namespace Aim
                 },
             };
             shadow.SetResourceReference(Border.BackgroundProperty, "MenuMaterial");
-            var panel2 = new Border
+            var outline = new Border
             {
                 CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1),
                 Padding = new Thickness(10), Child = panel,
             };
-            panel2.SetResourceReference(Border.BorderBrushProperty, "Edge");
+            outline.SetResourceReference(Border.BorderBrushProperty, "Edge");
             card.Children.Add(shadow);
-            card.Children.Add(panel2);
+            card.Children.Add(outline);
 
             TextElement.SetFontFamily(card, Kit.Font);
             if (animate)

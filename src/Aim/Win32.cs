@@ -7,8 +7,7 @@ namespace Aim
 {
     internal static class Native
     {
-        const int GWL_EXSTYLE = -20;
-        public const int GwlExStyle = GWL_EXSTYLE, WsExTransparent = 0x20, WS_EX_TOOLWINDOW = 0x80;
+        public const int GWL_EXSTYLE = -20, WS_EX_TRANSPARENT = 0x20, WS_EX_TOOLWINDOW = 0x80;
         const uint SWP_NOSIZE = 0x0001;
         const uint SWP_NOMOVE = 0x0002;
         const uint SWP_NOACTIVATE = 0x0010;
