@@ -72,8 +72,7 @@ namespace Aim
             root.Opacity = 0;
             card.Padding = new Thickness(16, 12, 16, 16);
             ApplyZoom();
-            var header = new DockPanel();
-            headerRow = header;
+            headerRow = new DockPanel();
             hint = Kit.Txt("", 11, "Primary", FontWeights.Medium);
             hint.Opacity = 0;
             hint.IsHitTestVisible = false;
@@ -83,14 +82,14 @@ namespace Aim
             deadline.Margin = new Thickness(8, 0, 0, 0);
             DockPanel.SetDock(deadline, Dock.Right);
             title = Kit.Txt("", 11, "Secondary", FontWeights.SemiBold);
-            header.Children.Add(deadline);
-            header.Children.Add(title);
+            headerRow.Children.Add(deadline);
+            headerRow.Children.Add(title);
 
             body = new StackPanel { Margin = new Thickness(0, 12, 0, 0), RenderTransform = bodyShift };
             dots = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, -8) };
             var clip = new Border {
                 ClipToBounds = true, Margin = new Thickness(-16, 0, -16, 0), Padding = new Thickness(16, 0, 16, 0), Child = body };
-            content = new StackPanel { Children = { new Grid { Children = { header, hint } }, clip, dots } };
+            content = new StackPanel { Children = { new Grid { Children = { headerRow, hint } }, clip, dots } };
             card.Child = content;
             ApplyHalo();
 
@@ -107,7 +106,7 @@ namespace Aim
             SourceInitialized += (s, e) => { Native.AddExStyle(this, 0x08000000 | 0x00040000); ApplyGameMode(); };
             ContentRendered += (s, e) => Enter();
             SizeChanged += (s, e) => {
-                if (e.HeightChanged && IsLoaded) Dispatcher.BeginInvoke(new Action(() => KeepOnScreen(null)), System.Windows.Threading.DispatcherPriority.Loaded);
+                if (e.HeightChanged && IsLoaded) Dispatcher.BeginInvoke(new Action(() => KeepOnScreen(null)), DispatcherPriority.Loaded);
             };
             Activated += (s, e) => SetClickThrough(false);
             Deactivated += (s, e) => SetClickThrough(Store.Data.GameMode);
@@ -120,7 +119,7 @@ namespace Aim
                 // Buttons inside the card (pagination dots) press on their
                 // own; a window drag on top of one would eat its click.
                 pressOnButton = false;
-                for (var n = e.OriginalSource as DependencyObject; n != null && n != (DependencyObject)body;
+                for (var n = e.OriginalSource as DependencyObject; n != null && n != body;
                     n = n is Visual ? VisualTreeHelper.GetParent(n) : LogicalTreeHelper.GetParent(n))
                     if (n is Button) { pressOnButton = true; break; }
             };
@@ -394,7 +393,7 @@ namespace Aim
             if (IsLoaded && Math.Abs(Width - (CardWidth * Ui.Zoom + 48)) > 0.5) {
                 string corner = IsLoaded ? Corner() : null;
                 if (corner != null) anchored = DateTime.Now.AddSeconds(1.2);
-                Dispatcher.BeginInvoke(new Action(() => KeepOnScreen(corner)), System.Windows.Threading.DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(new Action(() => KeepOnScreen(corner)), DispatcherPriority.Loaded);
             }
             double k = Ui.Zoom;
             root.LayoutTransform = new ScaleTransform(k, k);
@@ -537,7 +536,7 @@ namespace Aim
             }
             var toggle = Kit.Btn(running ? "Soft" : "Pill", T.Get(running ? "pauseTimer" : "startTimer"), () => {
                 if (running) Logic.StopTimer(g);
-                else g.RunningSince = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+                else g.RunningSince = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
                 Ui.GoalChanged();
             });
             toggle.Margin = new Thickness(0, 12, 0, 0);
@@ -596,7 +595,7 @@ namespace Aim
             numbers.Children.Add(number);
 
             double valueNow;
-            if (double.TryParse(big, System.Globalization.NumberStyles.Float, T.Culture, out valueNow)) {
+            if (double.TryParse(big, NumberStyles.Float, T.Culture, out valueNow)) {
                 string key = g.Id + ":n";
                 bool first = !shown.ContainsKey(key);
                 double was = first ? 0 : shown[key];
@@ -702,7 +701,7 @@ namespace Aim
             if (reward) {
                 Motion.Pop(box);
                 Motion.DrawTick(tick);
-                Dispatcher.BeginInvoke(new Action(() => Celebrate(host, rings)), System.Windows.Threading.DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(new Action(() => Celebrate(host, rings)), DispatcherPriority.Loaded);
             }
         }
 

@@ -79,7 +79,7 @@ namespace Aim
             Grid.SetColumn(detail, 1);
             layout.Children.Add(detail);
 
-            var close = Kit.Btn("Plain", Kit.Glyph("\uE711", 10, "Secondary"), Dismiss);
+            var close = Kit.Btn("Plain", Kit.Glyph(Kit.IconClose, 10, "Secondary"), Dismiss);
             close.Width = 28; close.Height = 28;
             close.HorizontalAlignment = HorizontalAlignment.Right;
             close.VerticalAlignment = VerticalAlignment.Top;
@@ -121,7 +121,7 @@ namespace Aim
             AutomationProperties.SetName((Button)Tag, T.Get("close"));
 
             var plus = new StackPanel { Orientation = Orientation.Horizontal };
-            plus.Children.Add(Kit.Glyph("\uE710", 11));
+            plus.Children.Add(Kit.Glyph(Kit.IconAdd, 11));
             plus.Children.Add(new TextBlock { Text = T.Get("newGoal"), Margin = new Thickness(8, 0, 0, 0) });
             add.Content = plus;
             AutomationProperties.SetName(add, T.Get("newGoal"));
@@ -562,7 +562,7 @@ namespace Aim
             if (Store.Data.Archive.Count > 0)
             {
                 var toggle = new DockPanel();
-                var arrow = Kit.Glyph(showArchive ? "\uE70D" : "\uE76C", 9, "Tertiary");
+                var arrow = Kit.Glyph(showArchive ? "\uE70D" : Kit.IconNext, 9, "Tertiary");
                 arrow.Margin = new Thickness(0, 0, 8, 0);
                 arrow.VerticalAlignment = VerticalAlignment.Center;
                 toggle.Children.Add(arrow);
@@ -607,8 +607,7 @@ namespace Aim
         // A text box in the house style.
         private TextBox Field(string text)
         {
-            var box = new TextBox { Text = text ?? "", Style = (Style)Application.Current.Resources["Field"] };
-            return box;
+            return new TextBox { Text = text ?? "", Style = (Style)Application.Current.Resources["Field"] };
         }
 
         // A caption over a control, with optional help underneath.
@@ -679,21 +678,20 @@ namespace Aim
             var strip = new StackPanel { Margin = new Thickness(0, 0, 0, -8), Children = { top, bottom } };
             foreach (var type in new[] { "counter", "checklist", "habit", "timer", "countdown", "limit", "range" })
             {
-                var value = type;
                 // Icon beside the name, icon first, so every type reads the same.
                 var face = new StackPanel { Orientation = Orientation.Horizontal };
                 face.Children.Add(Kit.Glyph(Kit.TypeIcon(type), 13));
                 face.Children.Add(new TextBlock { Text = T.Get(type), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
                 var tile = Kit.Btn("Nav", face, () =>
                 {
-                    g.Type = value;
-                    if (value == "countdown" && g.Start == null) g.Start = Logic.Day(DateTime.Today);
-                    if (value != "timer") Logic.StopTimer(g);
+                    g.Type = type;
+                    if (type == "countdown" && g.Start == null) g.Start = Logic.Day(DateTime.Today);
+                    if (type != "timer") Logic.StopTimer(g);
                     Ui.GoalChanged(true);
                     BuildList(); BuildDetail(true);
                 });
                 tile.Margin = new Thickness(0, 0, 8, 8);
-                AutomationProperties.SetName(tile, T.Get(value));
+                AutomationProperties.SetName(tile, T.Get(type));
                 if (type == g.Type)
                 {
                     tile.SetResourceReference(Control.BackgroundProperty, "Accent");
@@ -1031,7 +1029,7 @@ namespace Aim
             Action show = () => { DateTime found; text.Text = Logic.ParseDate(g.Deadline, out found) ? found.ToString("d MMMM yyyy", T.Culture) : T.Get("noDeadline"); };
             show();
             var face = new StackPanel { Orientation = Orientation.Horizontal };
-            face.Children.Add(Kit.Glyph("\uE787", 13));
+            face.Children.Add(Kit.Glyph(Kit.IconCalendar, 13));
             face.Children.Add(text);
             var open = Kit.Btn("Soft", face, null);
             open.HorizontalAlignment = HorizontalAlignment.Left;
@@ -1070,8 +1068,8 @@ namespace Aim
 
             // Arrows turn the month either way.
             var bar = new DockPanel { Margin = new Thickness(4, 0, 0, 4) };
-            var forward = Kit.Named(Kit.Btn("Day", Kit.Glyph("\uE76C", 10), () => turn(1)), T.Get("nextMonth"));
-            var back = Kit.Named(Kit.Btn("Day", Kit.Glyph("\uE76B", 10), () => turn(-1)), T.Get("prevMonth"));
+            var forward = Kit.Named(Kit.Btn("Day", Kit.Glyph(Kit.IconNext, 10), () => turn(1)), T.Get("nextMonth"));
+            var back = Kit.Named(Kit.Btn("Day", Kit.Glyph(Kit.IconPrev, 10), () => turn(-1)), T.Get("prevMonth"));
             DockPanel.SetDock(forward, Dock.Right); DockPanel.SetDock(back, Dock.Right);
             bar.Children.Add(forward); bar.Children.Add(back);
             var name = month.ToString("MMMM yyyy", T.Culture);
@@ -1168,7 +1166,7 @@ namespace Aim
                 int index = i;
                 var item = g.Items[i];
                 var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-                var remove = Kit.Named(Kit.Btn("Plain", Kit.Glyph("\uE711", 9, "Secondary"), () =>
+                var remove = Kit.Named(Kit.Btn("Plain", Kit.Glyph(Kit.IconClose, 9, "Secondary"), () =>
                     { g.Items.RemoveAt(index); Ui.GoalChanged(true); BuildItems(host, g, -1); }), T.Get("remove"));
                 remove.Width = 28; remove.Height = 28;
                 DockPanel.SetDock(remove, Dock.Right);
@@ -1193,7 +1191,7 @@ namespace Aim
                 if (i == focus) Dispatcher.BeginInvoke((Action)(() => text.Focus()), DispatcherPriority.Input);
             }
             var plus = new StackPanel { Orientation = Orientation.Horizontal };
-            plus.Children.Add(Kit.Glyph("\uE710", 11));
+            plus.Children.Add(Kit.Glyph(Kit.IconAdd, 11));
             plus.Children.Add(new TextBlock { Text = T.Get("addTask"), Margin = new Thickness(8, 0, 0, 0) });
             var add = Kit.Btn("Soft", plus, () => { g.Items.Add(new ChecklistItem()); BuildItems(host, g, g.Items.Count - 1); });
             add.HorizontalAlignment = HorizontalAlignment.Left;
@@ -1209,7 +1207,7 @@ namespace Aim
             if (g == Store.Active)
             {
                 var mark = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-                mark.Children.Add(Kit.Glyph("\uE73E", 11, "Accent2"));
+                mark.Children.Add(Kit.Glyph(Kit.IconCheck, 11, "Accent2"));
                 var markLabel = Kit.Txt(T.Get("showing"), 13, "Secondary");
                 markLabel.Margin = new Thickness(8, 0, 0, 0);
                 mark.Children.Add(markLabel);

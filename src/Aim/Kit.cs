@@ -31,13 +31,12 @@ namespace Aim
         // Per-type identity glyph.
         public static string TypeIcon(string type)
         {
-            string s = type;
-            if (s == "checklist") return IconList;
-            if (s == "habit") return IconCalendar;
-            if (s == "countdown") return "\uE823";
-            if (s == "timer") return "\uE916";
-            if (s == "limit") return "\uE7BA";
-            if (s == "range") return "\uE8AB";
+            if (type == "checklist") return IconList;
+            if (type == "habit") return IconCalendar;
+            if (type == "countdown") return "\uE823";
+            if (type == "timer") return "\uE916";
+            if (type == "limit") return "\uE7BA";
+            if (type == "range") return "\uE8AB";
             return IconFlag;
         }
 

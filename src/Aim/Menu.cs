@@ -72,7 +72,7 @@ namespace Aim {
                 Separator();
             }
 
-            Row(T.Get("goalsMenu"), false, () => { Hide(); Ui.OpenEditor(false); }, "\uE8FD");
+            Row(T.Get("goalsMenu"), false, () => { Hide(); Ui.OpenEditor(false); }, Kit.IconList);
             Row(T.Get("settingsMenu"), false, () => { Hide(); Ui.OpenEditor(true); }, "\uE713");
             if (goal != null) Row(T.Get("share"), false, () => { Hide(); Ui.ShareImage(); }, "\uE72D");
             Separator();
@@ -141,7 +141,7 @@ namespace Aim {
             if (!wasOpen) { Left = -10000; Show(); }
             this.UpdateLayout();
 
-            var source = System.Windows.PresentationSource.FromVisual(this);
+            var source = PresentationSource.FromVisual(this);
             double d = source != null ? source.CompositionTarget.TransformToDevice.M11 : 1;
             var p = System.Windows.Forms.Cursor.Position;
             var wa = System.Windows.Forms.Screen.FromPoint(p).WorkingArea;
