@@ -168,7 +168,7 @@ namespace Aim
                 if (File.Exists(DataFile)) File.Replace(tmp, DataFile, null);
                 else File.Move(tmp, DataFile);
             }
-            catch { }
+            catch (Exception ex) { Log(ex); }
         }
     }
 }

@@ -180,7 +180,7 @@ namespace Aim
             };
             if (dialog.ShowDialog(this) != true) return;
             try { Store.Save(); File.Copy(Store.DataPath, dialog.FileName, true); Ui.Card.Hint(T.Get("exported")); }
-            catch (Exception error) { Store.Log(error); }
+            catch (Exception error) { Store.Log(error); Ui.Card.Hint(T.Get("exportFailed"), 5); }
         }
 
         private void ImportData()
@@ -601,7 +601,7 @@ namespace Aim
             Ui.GoalChanged(true);
             if (settings) { settings = false; Rebuild(); Motion.Rise(detail); }
             else { BuildList(); BuildDetail(true); }
-            if (list.Children.Count > 0) Motion.Pop((FrameworkElement)list.Children[list.Children.Count - 1]);
+            if (list.Children.Count > 0) Motion.Pop((FrameworkElement)list.Children[Store.Data.Goals.Count - 1]);
         }
 
         // A text box in the house style.

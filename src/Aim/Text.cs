@@ -72,6 +72,7 @@ namespace Aim {
             { "export",       new[] { "Export…", "Exportar…" } },
             { "import",       new[] { "Import…", "Importar…" } },
             { "exported",     new[] { "Backup saved", "Copia guardada" } },
+            { "exportFailed", new[] { "Could not save the backup", "No se pudo guardar la copia" } },
             { "imported",     new[] { "Goals restored", "Objetivos recuperados" } },
             { "importFailed", new[] { "That file is not an Aim backup", "Ese archivo no es una copia de Aim" } },
             { "reminder",     new[] { "Daily reminder", "Recordatorio diario" } },
